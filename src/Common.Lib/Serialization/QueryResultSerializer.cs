@@ -145,7 +145,7 @@ namespace Common.Lib.Serialization
 
         public void AddEntity(Entity entity, bool includeChildren)
         {
-            AllEntitiesCodesById.Add(entity.Id, AllEntitiesCounter++);
+            AllEntitiesCodesById.TryAdd(entity.Id, AllEntitiesCounter++);
             if (!MainNodes.ContainsKey(entity.TypeName))
                 MainNodes.Add(entity.TypeName, new Dictionary<Guid, List<string>>());
             if (!MainNodes[entity.TypeName].ContainsKey(entity.Id))

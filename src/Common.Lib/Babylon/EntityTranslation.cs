@@ -1,0 +1,9 @@
+using System;
+
+namespace Common.Lib.Babylon
+{
+    public class EntityTranslation
+    {
+        public Guid EntityId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Common.Lib.Core
+{
+    public class ReferencedImage
+    {
+        public string Id { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Common.Lib.Core.Tracking
+{
+    public class EntityChanges
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Common.Lib.Infrastructure
+{
+    public interface IDependencyInjectable
+    {
+        IDependencyContainer DepCon { get; set; }
+    }
+}

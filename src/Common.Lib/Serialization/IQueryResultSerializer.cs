@@ -1,0 +1,6 @@
+namespace Common.Lib.Serialization
+{
+    public interface IQueryResultSerializer
+    {
+    }
+}
