@@ -58,6 +58,11 @@ namespace Common.Lib.Tests
 
         public Person Owner { get; set; }
 
+        /// <summary>
+        /// Read from a secondary-node row
+        /// </summary>
+        public Dictionary<int, string> Tags { get; set; }
+
         public override void Serialize(QueryResultSerializer serializer, bool includeChildren)
         {
             serializer.AddEntityProperty(TypeName, Id, 1, Id);
@@ -71,7 +76,13 @@ namespace Common.Lib.Tests
             Name = data[2];
             OwnerId = new Guid(data[3]);
             serializer.RegisterTryAddOneChildren<Person>(OwnerId, x => Owner = x);
+            if (data.ContainsKey(4))
+                Tags = serializer.GetRowData(data[4]);
         }
+    }
+
+    public class Dog : Pet
+    {
     }
 
     public static class TestModels
@@ -81,6 +92,7 @@ namespace Common.Lib.Tests
         {
             MetadataHandler.Register<Person>();
             MetadataHandler.Register<Pet>();
+            MetadataHandler.Register<Dog>();
         }
 
         public static Guid Id(int n) => new Guid(n, 0, 0, new byte[8]);
