@@ -108,5 +108,33 @@ namespace Common.Lib.Tests
 
             Assert.Equal(new Dictionary<int, string> { { 1, "a" }, { 2, "b" } }, pet.Tags);
         }
+
+        [Fact]
+        public void DeserializeQueryResult_Untyped_GivesHeaderTraceAndEntitiesByType()
+        {
+            OperationInfo trace = new OperationInfo();
+            trace.AddStep("query persons");
+            trace.AddStep("query pets");
+            Person bob = TestModels.Persons()[1];
+            QueryResult queryResult = new QueryResult() { IsSuccess = false, Message = "not found", Trace = trace, ObjectValue = new List<Person> { bob } };
+            queryResult.MultiResultEntities.Add(typeof(Pet).FullName, bob.Pets);
+
+            QueryResult result = new QueryResultSerializer().DeserializeQueryResult(CommonSerializer.SerializeAction(queryResult));
+
+            Assert.False(result.IsSuccess);
+            Assert.Equal("not found", result.Message);
+            Assert.Equal(new[] { "query persons", "query pets" }, result.Trace.Steps);
+            Assert.Equal("Bob", ((Person)Assert.Single(result.MultiResultEntities[typeof(Person).FullName])).Name);
+            Assert.Equal("Tom", ((Pet)Assert.Single(result.MultiResultEntities[typeof(Pet).FullName])).Name);
+        }
+
+        [Fact]
+        public void DeserializeQueryResult_Untyped_DefaultQueryResultSuccess()
+        {
+            QueryResult result = new QueryResultSerializer().DeserializeQueryResult(QueryResultSerializer.DefaultQueryResultSuccess);
+
+            Assert.True(result.IsSuccess);
+            Assert.Equal(1, result.ResultNum);
+        }
     }
 }
