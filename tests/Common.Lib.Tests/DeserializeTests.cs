@@ -23,7 +23,7 @@ namespace Common.Lib.Tests
         [InlineData(true)]
         public void DeserializeQueryResult_ListOfModel_GivesValuesLinkedChildrenTranslationsAndTrace(bool base64)
         {
-            QueryResult queryResult = new QueryResult() { IsSuccess = true, ObjectValue = TestModels.Persons() };
+            QueryResult queryResult = new QueryResult() { IsSuccess = true, Message = "a|b¬c{d", ObjectValue = TestModels.Persons() };
             queryResult.IncludeChildrenTypes.Add(typeof(Person).FullName);
             string text = CommonSerializer.SerializeAction(queryResult);
             if (base64)
@@ -34,6 +34,7 @@ namespace Common.Lib.Tests
             QueryResult<List<Person>> result = new QueryResultSerializer().DeserializeQueryResult<List<Person>>(text, translations, trace);
 
             Assert.True(result.IsSuccess);
+            Assert.Equal("a|b¬c{d", result.Message);
             Person ann = result.Value[0], bob = result.Value[1];
             Assert.Equal(new[] { TestModels.Id(1), TestModels.Id(2) }, result.Value.Select(x => x.Id));
             Assert.Equal("Ann |¬{}·~,[]", ann.Name);
@@ -100,12 +101,13 @@ namespace Common.Lib.Tests
         }
 
         [Fact]
-        public void DeserializeQueryResult_ModelReadsSecondaryNodeRow()
+        public void DeserializeQueryResult_ModelReadsSecondaryNodeRowAndScriptSideWildcards()
         {
-            string text = "I¬True|M¬|P¬0{5]1¬a|2¬b·" + typeof(Pet).FullName + "~0¬0|1¬" + TestModels.Id(3) + "|2¬Rex|3¬" + Guid.Empty + "|4¬5·}";
+            string text = "I¬True|M¬|P¬0{5]1¬a|2¬b·" + typeof(Pet).FullName + "~0¬0|1¬" + TestModels.Id(3) + "|2¬R$$$B_A:R_R:A$$$ex|3¬" + Guid.Empty + "|4¬5·}";
 
             Pet pet = new QueryResultSerializer().DeserializeQueryResult<Pet>(text, null).Value;
 
+            Assert.Equal("R|ex", pet.Name);
             Assert.Equal(new Dictionary<int, string> { { 1, "a" }, { 2, "b" } }, pet.Tags);
         }
 
@@ -114,16 +116,16 @@ namespace Common.Lib.Tests
         {
             OperationInfo trace = new OperationInfo();
             trace.AddStep("query persons");
-            trace.AddStep("query pets");
+            trace.AddStep("query pets|dogs");
             Person bob = TestModels.Persons()[1];
-            QueryResult queryResult = new QueryResult() { IsSuccess = false, Message = "not found", Trace = trace, ObjectValue = new List<Person> { bob } };
+            QueryResult queryResult = new QueryResult() { IsSuccess = false, Message = "not found: a|b¬c{d", Trace = trace, ObjectValue = new List<Person> { bob } };
             queryResult.MultiResultEntities.Add(typeof(Pet).FullName, bob.Pets);
 
             QueryResult result = new QueryResultSerializer().DeserializeQueryResult(CommonSerializer.SerializeAction(queryResult));
 
             Assert.False(result.IsSuccess);
-            Assert.Equal("not found", result.Message);
-            Assert.Equal(new[] { "query persons", "query pets" }, result.Trace.Steps);
+            Assert.Equal("not found: a|b¬c{d", result.Message);
+            Assert.Equal(new[] { "query persons", "query pets|dogs" }, result.Trace.Steps);
             Assert.Equal("Bob", ((Person)Assert.Single(result.MultiResultEntities[typeof(Person).FullName])).Name);
             Assert.Equal("Tom", ((Pet)Assert.Single(result.MultiResultEntities[typeof(Pet).FullName])).Name);
         }

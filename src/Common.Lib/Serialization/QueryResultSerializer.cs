@@ -252,9 +252,10 @@ namespace Common.Lib.Serialization
 
         public static string ReplaceWildcards(string value)
         {
+            bool isJs = Wildcards.Keys.All(key => !value.Replace(WildcardsJs[key], Empty).Contains(Wildcards[key]));
             foreach (string key in Wildcards.Keys)
             {
-                if (value.Contains(Wildcards[key]))
+                if (!isJs && value.Contains(Wildcards[key]))
                     value = value.Replace(Wildcards[key], key);
                 else if (value.Contains(WildcardsJs[key]))
                     value = value.Replace(WildcardsJs[key], key);
@@ -299,8 +300,8 @@ namespace Common.Lib.Serialization
 
             if (QueryResult != null)
             {
-                string traceString = QueryResult.Trace == null ? String.Empty : "|T¬" + QueryResult.Trace?.ToString();
-                builder.Append("I¬" + QueryResult.IsSuccess.ToString() + "|M¬" + QueryResult.Message + "|P¬" + QueryResult.AvailablePages.ToString() +
+                string traceString = QueryResult.Trace == null ? String.Empty : "|T¬" + AdaptValue(QueryResult.Trace?.ToString());
+                builder.Append("I¬" + QueryResult.IsSuccess.ToString() + "|M¬" + AdaptValue(QueryResult.Message) + "|P¬" + QueryResult.AvailablePages.ToString() +
                     traceString + QueryResultSeparator);
             }
 
@@ -441,11 +442,11 @@ namespace Common.Lib.Serialization
                 int entityCounter = 0;
                 string[] headRows = primaryMainArray[0].Split(FieldSeparator[0]);
                 result.IsSuccess = headRows[0] == "I¬True";
-                result.Message = headRows[1].Split('¬')[1];
+                result.Message = ReplaceWildcards(headRows[1].Split('¬')[1]);
                 if (headRows.Length == 4)
                 {
                     string[] trace2 = headRows[3].Split('¬');
-                    result.Trace = OperationInfo.FromString(trace2[1]);
+                    result.Trace = OperationInfo.FromString(ReplaceWildcards(trace2[1]));
                 }
 
                 string[] secondaryMainArray = primaryMainArray[1].Split(MainAndSecondaryNodesSeparator[0]);
@@ -608,12 +609,12 @@ namespace Common.Lib.Serialization
             string[] headRows = primaryMainArray[0].Split(FieldSeparator[0]);
             string[] mValue = headRows[1].Split('¬');
             result.IsSuccess = headRows[0] == "I¬True";
-            result.Message = mValue[1];
+            result.Message = ReplaceWildcards(mValue[1]);
             result.AvailablePages = 0;
             if (headRows.Length == 4)
             {
                 string[] mValue2 = headRows[3].Split('¬');
-                result.Trace = OperationInfo.FromString(mValue2[1]);
+                result.Trace = OperationInfo.FromString(ReplaceWildcards(mValue2[1]));
             }
 
             if (decoded.EndsWith("{··}"))

@@ -13,7 +13,7 @@ namespace Common.Lib.Infrastructure.Log
         }
 
         /// <summary>
-        /// The steps joined with \n: the header holds it after T¬, so it has none of | ¬ {
+        /// The steps joined with \n: the header holds it after T¬, with wildcards
         /// </summary>
         public override string ToString()
         {
