@@ -279,7 +279,7 @@ namespace Common.Lib.Serialization
 
         public static string DecodeFrom64(string encodedData)
         {
-            if (encodedData[0] == '{' || encodedData[1] == 172)
+            if (encodedData[0] == '{' || encodedData[1] == ValueSeparator[0])
                 return encodedData;
             byte[] encodedDataAsBytes = null;
             encodedDataAsBytes = Convert.FromBase64String(encodedData);
