@@ -207,8 +207,7 @@ namespace Common.Lib.Serialization
         public static string GetPairValue(string getterKey, object value)
         {
             string textValue = AdaptValue(value);
-            string result = getterKey + ValueSeparator + textValue;
-            return result;
+            return getterKey + ValueSeparator + textValue;
         }
 
         public static string AdaptValue(object value)
@@ -219,8 +218,7 @@ namespace Common.Lib.Serialization
                 return ((int)value).ToString();
             else if (value is double)
             {
-                string result = IsComaUsedInDoubles ? value.ToString().Replace(",", ".") : value.ToString();
-                return result;
+                return IsComaUsedInDoubles ? value.ToString().Replace(",", ".") : value.ToString();
             }
             else if (value is string)
                 return AddWildcards(value.ToString());
@@ -266,32 +264,27 @@ namespace Common.Lib.Serialization
 
         public static string EncodeTo64(byte[] toEncode)
         {
-            string returnValue = Convert.ToBase64String(toEncode);
-            return returnValue;
+            return Convert.ToBase64String(toEncode);
         }
 
         public static string EncodeTo64(string toEncode)
         {
             byte[] toEncodeAsBytes = Encoder.GetBytes(toEncode);
-            string returnValue = Convert.ToBase64String(toEncodeAsBytes);
-            return returnValue;
+            return Convert.ToBase64String(toEncodeAsBytes);
         }
 
         public static string DecodeFrom64(string encodedData)
         {
             if (encodedData[0] == '{' || encodedData[1] == ValueSeparator[0])
                 return encodedData;
-            byte[] encodedDataAsBytes = null;
-            encodedDataAsBytes = Convert.FromBase64String(encodedData);
+            byte[] encodedDataAsBytes = Convert.FromBase64String(encodedData);
 
-            string returnValue = Encoder.GetString(encodedDataAsBytes, 0, encodedDataAsBytes.Length);
-            return returnValue;
+            return Encoder.GetString(encodedDataAsBytes, 0, encodedDataAsBytes.Length);
         }
 
         public static byte[] DecodeFrom64ToByteArray(string encodedData)
         {
-            byte[] encodedDataAsBytes = Convert.FromBase64String(encodedData);
-            return encodedDataAsBytes;
+            return Convert.FromBase64String(encodedData);
         }
 
         public override string ToString()
@@ -341,15 +334,12 @@ namespace Common.Lib.Serialization
             }
 
             builder.Append("}");
-            string result = builder.ToString();
-
-            return result;
+            return builder.ToString();
         }
 
         public string ToStringEncoded()
         {
-            string result = ToString();
-            return result;
+            return ToString();
         }
 
         public void Dispose()
@@ -405,9 +395,8 @@ namespace Common.Lib.Serialization
                 }
             }
 
-            foreach (var childrenData in ChildrenDataList)
+            foreach (var data in ChildrenDataList)
             {
-                ChildrenData data = childrenData;
                 List<int> values = new List<int>();
                 foreach (var id in data.Ids)
                 {
@@ -430,8 +419,7 @@ namespace Common.Lib.Serialization
                 if (input == "ScKsVHJ1ZXxNwqx7wrfCt30=")
                 {
                     var type = typeof(T);
-                    QueryResult<T> defaultResult = new QueryResult<T>() { IsSuccess = true, Message = Empty, Value = !MetadataHandler.ModelsByListType.ContainsKey(type) ? default : (T)MetadataHandler.ModelsByListType[type].ListConstructor() };
-                    return defaultResult;
+                    return new QueryResult<T>() { IsSuccess = true, Message = Empty, Value = !MetadataHandler.ModelsByListType.ContainsKey(type) ? default : (T)MetadataHandler.ModelsByListType[type].ListConstructor() };
                 }
 
                 QueryResult<T> result = new QueryResult<T>();
