@@ -233,7 +233,7 @@ namespace Common.Lib.Serialization
             else if (value is List<int>)
                 return Join(IdArraySeparator, value as List<int>);
             else if (value is byte[] byteArr)
-                return EncodeTo64(value as byte[]);
+                return EncodeTo64(byteArr);
             else
                 throw new Exception("value is not in any valid format type:" + value.GetType().FullName + " value:" + value.ToString());
         }
@@ -523,7 +523,7 @@ namespace Common.Lib.Serialization
 
                     if (entityList is T)
                     {
-                        if ((object)result.Value == null)
+                        if (result.Value == null)
                             result.Value = entityList as T;
                         else
                             ((IList)result.Value).Add(entityList as T);
