@@ -433,8 +433,8 @@ namespace Common.Lib.Serialization
                 result.Message = ReplaceWildcards(headRows[1].Split('¬')[1]);
                 if (headRows.Length == 4)
                 {
-                    string[] trace2 = headRows[3].Split('¬');
-                    result.Trace = OperationInfo.FromString(ReplaceWildcards(trace2[1]));
+                    string[] tValue = headRows[3].Split('¬');
+                    result.Trace = OperationInfo.FromString(ReplaceWildcards(tValue[1]));
                 }
 
                 string[] secondaryMainArray = primaryMainArray[1].Split(MainAndSecondaryNodesSeparator[0]);
@@ -601,8 +601,8 @@ namespace Common.Lib.Serialization
             result.AvailablePages = 0;
             if (headRows.Length == 4)
             {
-                string[] mValue2 = headRows[3].Split('¬');
-                result.Trace = OperationInfo.FromString(ReplaceWildcards(mValue2[1]));
+                string[] tValue = headRows[3].Split('¬');
+                result.Trace = OperationInfo.FromString(ReplaceWildcards(tValue[1]));
             }
 
             if (decoded.EndsWith("{··}"))
